@@ -1,0 +1,16 @@
+using System.Net;
+
+namespace ZenteTia.Util
+{
+    public class Ip4RouteEntry
+    {
+        public IPAddress DestinationIP { get; set; }
+        public IPAddress SubnetMask { get; set; }
+        public IPAddress GatewayIP { get; set; }
+        public int InterfaceIndex { get; set; }
+        public int ForwardType { get; set; }
+        public int ForwardProtocol { get; set; }
+        public int ForwardAge { get; set; }
+        public int Metric { get; set; }
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+
+namespace ZenteTia.Util
+{
+    public static class NetworkUtil
+    {
+        public static int GetFreeTcpPort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+
+            try
+            {
+                var port = ((IPEndPoint)l.LocalEndpoint).Port;
+                return port;
+            }
+            finally
+            {
+                l.Stop();
+            }
+        }
+
+        public static byte[] IPAddressToBigEndianBytes(string ipAddressString)
+        {
+            byte[] bytes = IPAddress.Parse(ipAddressString).GetAddressBytes();
+            Array.Reverse(bytes);
+            return bytes;
+        }
+    }
+}
