@@ -27,6 +27,12 @@ namespace ZenteTia.DialogControls
             ScrollUsed(null, best_ip);
         }
 
+        // 정렬 방법을 고르면 리스트를 다시 정렬
+        private void SortMethod_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            Global.vpn?.SortList.Execute(null);
+        }
+
         //리스트뷰 스크롤 해당된 내용으로 이동
         public void ScrollUsed(object sender, IpList e)
         {

@@ -1,4 +1,4 @@
-using ZenteTia.ViewModel.SproxyConnect;
+using static ZenteTia.ViewModel.SproxyConnect;
 using System;
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
@@ -44,6 +44,12 @@ namespace ZenteTia.DialogControls
                 //누가 대표탭인가 탭인덱스
                 Global.sproxy.HighlightedTabIndex = index;
             }
+        }
+
+        // 정렬 방법을 고르면 두 리스트를 다시 정렬
+        private void SortMethod_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            Global.sproxy?.SortList.Execute(null);
         }
 
         //http connect테스트 클릭 이벤트        

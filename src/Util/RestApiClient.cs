@@ -18,7 +18,7 @@ namespace ZenteTia.Util
         /// <summary>
         /// This is read once, in the constructor, so changing it afterwards does not move _client.
         /// </summary>
-        public string REST_URL = "https://api.vpnservice.example:19191";
+        public static string REST_URL = "https://api.vpnservice.example:19191";
         private readonly RestClient _client;
         private string access_token = "";
         private string refresh_token = "";

@@ -167,7 +167,7 @@ namespace ZenteTia.VPNTool
                         message = "클라이언트 암호가 만료되었습니다.";
                         break;
                     case RasConnectionState.Connected:
-                        message = "클라이언트가 사용자 정의 인증 사용자 인터페이스를 표시하려고 일시 중지되었습니다.";
+                        message = "VPN에 연결되었습니다.";
                         break;
                     case RasConnectionState.Disconnected:
                         message = "클라이언트가 연결을 해제했거나 연결 시도에 실패했습니다.";

@@ -12,13 +12,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Hardcodet.Wpf.TaskbarNotification;
 using System.Management;
 
-using ZenteTia.SimpleJson;
 using System.Windows.Threading;
 using ZenteTia.Util;
-using ZenteTia.View;
 using ZenteTia.ViewModel;
 
 namespace ZenteTia.VPNTool

@@ -561,9 +561,8 @@ namespace ZenteTia.ViewModel
                                         ForeginServerInfo fsi = ForeignServerList.Where(z => z.Ip == ip).FirstOrDefault();
                                         if (fsi != null)
                                         {
-                                            // A Latency of -1 marks an unreachable server. Because
-                                            // sorting is ascending by Latency, these servers end
-                                            // up first.
+                                            // A Latency of -1 marks an unreachable server. The
+                                            // sort after the check puts these servers last.
                                             fsi.Latency = -1;
                                             fsi.Status = "BAD";
                                         }
@@ -614,7 +613,7 @@ namespace ZenteTia.ViewModel
                         // Sorting replaces the whole collection, so the selected index no longer
                         // points at the same server. The selected server's IP is captured first so
                         // the selection can be found again in the new order.
-                        ForeignServerList = new ObservableCollection<ForeginServerInfo>(ForeignServerList.OrderBy(x => x.Latency));
+                        ForeignServerList = new ObservableCollection<ForeginServerInfo>(ForeignServerList.OrderBy(x => x.Latency < 0).ThenBy(x => x.Latency));
                         if (current_server_ip.Length > 0)
                         {
                             // The previous selection is found again by IP in the sorted list. If

@@ -13,6 +13,7 @@ using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using System.IO;
 using System.Windows.Input;
+using ZenteTia.DialogControls;
 
 namespace ZenteTia.ViewModel
 {
@@ -407,6 +408,8 @@ namespace ZenteTia.ViewModel
 
                             IsProxyConnected = true;
                             Global.mainViewModel.IsProxyConnected = true;
+                            // 로그인되면 접속 끊김 검사 시작
+                            DisconnectChecker_Start();
 
                             // Both products must be unavailable to end the session here. If only
                             // one of them is, the connection stays open with the other.
@@ -809,6 +812,7 @@ namespace ZenteTia.ViewModel
         // 절대 StaticState를 건드리면 안된다. 재접속하면 고정 아이피는 그대로 이어지게 해야한다
         public void Disconn()
         {
+            DisconnectChecker_Stop();
             if (process != null)
             {
                 try
