@@ -31,12 +31,11 @@ namespace ZenteTia.Util
         }
 
         private readonly string _file;
-        private readonly string _tag;
 
+        // tag는 로그에 쓸 때의 이름이라 읽기에는 쓰지 않는다.
         public Ringlogger(string file, string tag)
         {
             _file = file;
-            _tag = tag;
         }
 
         /// <summary>
