@@ -81,8 +81,8 @@ namespace ZenteTia.VPNTool
 
         private void SetIpUseProcess(object obj)
         {
-            // Global.vpn is not null-checked here, unlike the other handlers.
-            Global.vpn.RequestUseIP(this.Ip);
+            // With no active VPN object the request is dropped, as in the other handlers.
+            Global.vpn?.RequestUseIP(this.Ip);
         }
 
         private string _Memo;

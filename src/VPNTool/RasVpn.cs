@@ -226,8 +226,8 @@ namespace ZenteTia.VPNTool
         /// </summary>
         public override async void ReConn()
         {
-            // Guards against overlapping reconnects; the flag is cleared only when a dial reports
-            // Connected, so a failed reconnect leaves it set and later calls return here.
+            // Guards against overlapping reconnects; the flag is cleared when the dial completes,
+            // so a failed reconnect lets the disconnect checker try again.
             if (this.isReconn)
             {
                 return;
@@ -361,6 +361,8 @@ namespace ZenteTia.VPNTool
                         {
                             entry.UpdateCredentials(RasPreSharedKey.Client, "L2TPconnect");
                         }
+                        // The dialer reads the phonebook from its file, so the object is done.
+                        pbk.Dispose();
 
                         newDialer.EntryName = entry.Name;
                         newDialer.PhoneBookPath = phoneBookPath;
@@ -395,7 +397,8 @@ namespace ZenteTia.VPNTool
                                     Global.restApi.sendErrorLog(string.Format("{0}", last_error_code), log_message);
 
                                    // During a reconnect a timeout is only logged and reported;
-                                   // status and UI flags stay as they are.
+                                   // status and UI flags stay as they are, and clearing the flag
+                                   // lets the disconnect checker reconnect again.
                                    if (!this.isReconn)
                                    {
                                        VPNProcessingComment = "Error : Connection Time Out";
@@ -404,6 +407,7 @@ namespace ZenteTia.VPNTool
                                         this.IsVPNProcessing = false;
                                         Global.vpn.DisconnectVPNProcess(log_message);
                                     }
+                                    this.isReconn = false;
                                 }
                                 else if (e.Error != null)
                                 {
@@ -420,6 +424,7 @@ namespace ZenteTia.VPNTool
                                     Global.log.Information(log_message);
 
                                     Global.restApi.sendErrorLog(string.Format("{0}", last_error_code), e.Error.Message);
+                                    this.isReconn = false;
                                     Global.mainViewModel.IsVPNConnected = false;
                                     this.IsVPNProcessing = false;
                                     Global.vpn.DisconnectVPNProcess(log_message);
@@ -469,14 +474,20 @@ namespace ZenteTia.VPNTool
                     catch (RasDialException rasDialEx)
                     {
                         Global.log.Information(rasDialEx.ToString());
+                        this.isReconn = false;
+                        DisconnectVPNProcess(rasDialEx.Message);
                     }
                     catch (RasException rasEx)
                     {
                         Global.log.Information(rasEx.ToString());
+                        this.isReconn = false;
+                        DisconnectVPNProcess(rasEx.Message);
                     }
                     catch (Exception ex)
                     {
                         Global.log.Information(ex.ToString());
+                        this.isReconn = false;
+                        DisconnectVPNProcess(ex.Message);
                     }
                 })
             {

@@ -108,8 +108,7 @@ namespace ZenteTia.VPNTool
 
         public static string GetDefaultGateway()
         {
-            // FirstOrDefault returns null when no adapter has a gateway, and the ToString call
-            // then throws.
+            // FirstOrDefault returns null when no adapter has a gateway, and then so does this.
             return NetworkInterface
                 .GetAllNetworkInterfaces()
                 .Where(n => n.OperationalStatus == OperationalStatus.Up)
@@ -118,7 +117,7 @@ namespace ZenteTia.VPNTool
                 .Select(g => g?.Address)
                 .Where(a => a != null)
                 .FirstOrDefault()
-                .ToString();
+                ?.ToString();
         }
 
         private static string GetGateway()
@@ -245,6 +244,7 @@ namespace ZenteTia.VPNTool
 
             process.Start();
             process.WaitForExit();
+            process.Dispose();
         }
 
         private void uninstall_tunnel()
@@ -262,6 +262,7 @@ namespace ZenteTia.VPNTool
 
             process.Start();
             process.WaitForExit();
+            process.Dispose();
         }
 
         private void wg_log_checker()
@@ -359,6 +360,8 @@ namespace ZenteTia.VPNTool
             }
             catch (Exception ex)
             {
+                Global.log.Information(ex.ToString());
+                DisconnectVPNProcess(ex.Message);
             }
         }
 
@@ -382,8 +385,8 @@ namespace ZenteTia.VPNTool
             await Task.Run(() =>
             {
                 // The log thread gets 100 ms to end on its own before it is interrupted and
-                // aborted.
-                if (!wg_log_check_thread.Join(100))
+                // aborted. It is null when the disconnect comes before the tunnel install ends.
+                if (wg_log_check_thread != null && !wg_log_check_thread.Join(100))
                 {
                     wg_log_check_thread.Interrupt();
                     wg_log_check_thread.Abort();

@@ -132,7 +132,7 @@ namespace DotRas
         }
     }
 
-    public class RasPhoneBook
+    public class RasPhoneBook : IDisposable
     {
         public string Path { get; private set; }
         public Collection<RasEntry> Entries { get; } = new Collection<RasEntry>();
@@ -141,6 +141,11 @@ namespace DotRas
         public void Open(string phoneBookPath)
         {
             Path = phoneBookPath;
+        }
+
+        // 열어 둔 파일이 없으므로 놓을 것도 없다
+        public void Dispose()
+        {
         }
     }
 

@@ -57,6 +57,11 @@ namespace ZenteTia.Tests
             row.SetChecked.Execute(null);
             NoNative(vpn.SvpnClinetInit);
             Assert.Empty(vpn.checked_ip_list);
+
+            // With no VPN object, checking or using a row does nothing
+            Global.vpn = null;
+            row.SetChecked.Execute(null);
+            row.SetIpUse.Execute(null);
         }
 
         [Fact]

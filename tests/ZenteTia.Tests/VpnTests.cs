@@ -57,6 +57,19 @@ namespace ZenteTia.Tests
         }
 
         [Fact]
+        public async Task WgDisConn_BeforeLogCheckerStarts_StillDisconnects()
+        {
+            var wg = new WG("198.51.100.9", "cpriv", "cpub", "10.9.0.2", "spub");
+            // wireguard.exe stands in as a program that exits at once
+            typeof(WG).GetField("wireguardexe", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(wg, "/bin/true");
+            WG.wg_log_check_thread = null;
+
+            await wg.DisConn();
+            Assert.Equal("VPN 연결을 끊었습니다.", wg.VPNProcessingComment);
+            Assert.False(wg.IsVPNProcessing);
+        }
+
+        [Fact]
         public async Task Ovpn_AnswersManagement_ConnectsAndDisconnects()
         {
             var vpn = new Ovpn { config_file = Path.Combine(dir, "client.ovpn") };
@@ -82,6 +95,20 @@ namespace ZenteTia.Tests
             await vpn.DisConn();
             Assert.False(Global.mainViewModel.IsVPNConnected);
             Assert.Equal("VPN 연결을 끊었습니다.", vpn.VPNProcessingComment);
+        }
+
+        [Fact]
+        public async Task RasReconnect_FailedDial_NoLongerReportsConnected()
+        {
+            var vpn = new RasVpn { phoneBookPath = Path.Combine(dir, "t.pbk") };
+            Global.vpn = vpn;
+            vpn.init("PPTP", "ZENTETIA@u1", "pw", "203.0.113.5", "p", "static", "", 0, "2030-01-01", "100M", null);
+
+            // The stand-in's dial always fails, so the reconnect ends in a disconnect
+            vpn.ReConn();
+            for (int i = 0; i < 100 && vpn.VPNProcessingComment != "VPN 연결을 끊었습니다."; i++) await Task.Delay(50);
+            Assert.Equal("VPN 연결을 끊었습니다.", vpn.VPNProcessingComment);
+            Assert.False(vpn.GetVpnStatus());
         }
 
         [Fact]
