@@ -1,6 +1,8 @@
 using Microsoft.Web.WebView2.Core;
 using System;
+using System.IO;
 using System.Net;
+using System.Text;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
@@ -42,6 +44,8 @@ namespace ZenteTia
             try
             {
                 string _url = "";
+                // 로그인 정보는 주소에 남지 않도록 POST 본문으로 보낸다
+                string _post = null;
                 if (Global.mainViewModel.IsLoggedIn)
                 {
                     string userid = Global.mainViewModel.userInfo["userid"]?.ToString();
@@ -51,7 +55,8 @@ namespace ZenteTia
                         password = Util.AES256.DecryptString(Global.CONFIG["Entry"]["Password"].ToString());
                     }
 
-                    _url = string.Format("{0}?myip_id={1}&myip_password={2}", Global.CHAT_ACTION_URL, WebUtility.UrlEncode(userid), WebUtility.UrlEncode(password));
+                    _url = Global.CHAT_ACTION_URL;
+                    _post = string.Format("myip_id={0}&myip_password={1}", WebUtility.UrlEncode(userid), WebUtility.UrlEncode(password));
                 }
                 else
                 {
@@ -63,7 +68,15 @@ namespace ZenteTia
 
                 await webView.EnsureCoreWebView2Async(env);
 
-                webView.CoreWebView2.Navigate(_url);
+                if (_post == null)
+                {
+                    webView.CoreWebView2.Navigate(_url);
+                }
+                else
+                {
+                    webView.CoreWebView2.NavigateWithWebResourceRequest(env.CreateWebResourceRequest(_url, "POST",
+                        new MemoryStream(Encoding.UTF8.GetBytes(_post)), "Content-Type: application/x-www-form-urlencoded"));
+                }
             }
             catch (Exception e)
             {

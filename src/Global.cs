@@ -196,13 +196,15 @@ namespace ZenteTia
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                if(rk == null)
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(path))
                 {
-                    return "";
-                }
+                    if(rk == null)
+                    {
+                        return "";
+                    }
 
-                return (string)rk.GetValue(key);
+                    return (string)rk.GetValue(key);
+                }
             }
             catch
             {
@@ -363,7 +365,7 @@ namespace ZenteTia
         {
             SHA256Managed crypt = new SHA256Managed();
             string hash = String.Empty;
-            byte[] hashBytes = crypt.ComputeHash(Encoding.ASCII.GetBytes(data));
+            byte[] hashBytes = crypt.ComputeHash(Encoding.UTF8.GetBytes(data));
             StringBuilder r = new StringBuilder();
             foreach (byte b in hashBytes)
             {
@@ -417,13 +419,15 @@ namespace ZenteTia
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                if (rk == null)
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(path))
                 {
-                    return "";
-                }
+                    if (rk == null)
+                    {
+                        return "";
+                    }
 
-                return (string)rk.GetValue(key);
+                    return (string)rk.GetValue(key);
+                }
             }
             catch
             {
@@ -434,9 +438,10 @@ namespace ZenteTia
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree);
-
-                rk.SetValue(key, val, RegistryValueKind.String);
+                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                {
+                    rk.SetValue(key, val, RegistryValueKind.String);
+                }
             }
 
             catch (Exception e)
@@ -473,9 +478,10 @@ namespace ZenteTia
                     JToken val;
                     var new_version = lastVersion.TryGetValue("version", out val) ? val.ToString() : "";
                     var download_url = lastVersion.TryGetValue("download_url", out val) ? val.ToString() : "https://www.ipchange.example/service/myip/ZenteTiaInstall.exe";
-                    string current_version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                    Version current_version = Assembly.GetExecutingAssembly().GetName().Version;
 
-                    if (new_version.Length > 0 && new_version.CompareTo(current_version) > 0)
+                    // 버전은 글자가 아닌 숫자로 비교한다 (1.10 > 1.9)
+                    if (new_version.Length > 0 && new Version(new_version).CompareTo(current_version) > 0)
                     {
                         Global.log.Information("프로그램 업데이트");
                         await MainWindow._Dispatcher.Invoke(async () =>

@@ -59,9 +59,9 @@ namespace ZenteTia.DialogControls
             if (lr == RestApiClient.LoginResult.SUCCESS)
             {
 
-                // Invoke returns once the async lambda reaches its first await, so this handler
-                // moves on and hides the progress bar before Connect and LoginOK have finished.
-                Dispatcher.Invoke(async () =>
+                // The task from the async lambda is awaited, so the progress bar stays until
+                // Connect and LoginOK have finished.
+                await Dispatcher.Invoke(async () =>
                 {
                     if (Global.mainViewModel.IdPwSave)
                     {

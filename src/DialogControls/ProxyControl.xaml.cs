@@ -68,7 +68,8 @@ namespace ZenteTia.DialogControls
                     // Double quotes are stripped so the value cannot close the quoted -x argument
                     // early.
                     string safeProxy = proxy.Replace("\"", string.Empty);
-                    string Arguments = $"-x \"http://{safeProxy}\" \"https://ip-check.example/ip/\"";                    
+                    // -m caps the whole test at 10 s, so a dead proxy does not freeze the window.
+                    string Arguments = $"-m 10 -x \"http://{safeProxy}\" \"https://ip-check.example/ip/\"";                    
                     using (Process process = new Process())
                     {
                         process.StartInfo = new ProcessStartInfo
@@ -84,13 +85,13 @@ namespace ZenteTia.DialogControls
                         };
                         process.Start();
                         // This handler runs on the UI thread, so the window waits until curl
-                        // exits.
+                        // exits, at most for the -m time.
                         string output = process.StandardOutput.ReadToEnd();
                         string error = process.StandardError.ReadToEnd();
                         process.WaitForExit();
                         // The caption shows the command that was run, and the body shows curl's
-                        // standard output.
-                        MessageBox.Show(output, $"{filePath} {Arguments}");
+                        // standard output, or its error output when the test failed.
+                        MessageBox.Show(output.Length > 0 ? output : error, $"{filePath} {Arguments}");
                     }                 
                 }
                 catch (Exception ex)

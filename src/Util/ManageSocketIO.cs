@@ -211,11 +211,15 @@ namespace ZenteTia.Util
                 try
                 {
                     await socket.DisconnectAsync();
-                    socket.Dispose();
-                    socket = null;
                 }
                 catch (Exception ex)
                 {
+                }
+                finally
+                {
+                    // 끊기가 실패해도 연결 자원은 놓는다
+                    socket.Dispose();
+                    socket = null;
                 }
             }
         }

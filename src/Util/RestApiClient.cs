@@ -353,30 +353,45 @@ namespace ZenteTia.Util
         // 에러로그 EndPoint
         public async void sendErrorLog(string error_code, string message)
         {
-            var request = new RestRequest("/api/v1/error_log", Method.POST);
-            request.AddParameter("myip_id", Global.mainViewModel.userInfo["userid"].ToString());
-            request.AddParameter("error_code", error_code);
-            request.AddParameter("message", message);
-
-            var response = await _client.ExecuteAsync(request);
-            if (response.IsSuccessful && response.Content != null)
+            // Nothing awaits an async void, so an error is logged here instead of ending the app.
+            try
             {
-                var json = JObject.Parse(response.Content);
+                var request = new RestRequest("/api/v1/error_log", Method.POST);
+                request.AddParameter("myip_id", Global.mainViewModel.userInfo["userid"].ToString());
+                request.AddParameter("error_code", error_code);
+                request.AddParameter("message", message);
+
+                var response = await _client.ExecuteAsync(request);
+                if (response.IsSuccessful && response.Content != null)
+                {
+                    var json = JObject.Parse(response.Content);
+                }
+            }
+            catch (Exception e)
+            {
+                Global.log.Information(e.ToString());
             }
         }
 
         // 에러로그 EndPoint
         public async void sendErrorLog(string userid, string error_code, string message)
         {
-            var request = new RestRequest("/api/v1/error_log", Method.POST);
-            request.AddParameter("myip_id", userid);
-            request.AddParameter("error_code", error_code);
-            request.AddParameter("message", message);
-
-            var response = await _client.ExecuteAsync(request);
-            if (response.IsSuccessful && response.Content != null)
+            try
             {
-                var json = JObject.Parse(response.Content);
+                var request = new RestRequest("/api/v1/error_log", Method.POST);
+                request.AddParameter("myip_id", userid);
+                request.AddParameter("error_code", error_code);
+                request.AddParameter("message", message);
+
+                var response = await _client.ExecuteAsync(request);
+                if (response.IsSuccessful && response.Content != null)
+                {
+                    var json = JObject.Parse(response.Content);
+                }
+            }
+            catch (Exception e)
+            {
+                Global.log.Information(e.ToString());
             }
         }
 

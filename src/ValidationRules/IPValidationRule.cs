@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Windows.Controls;
 
 namespace ZenteTia.ValidationRules
@@ -16,8 +17,9 @@ namespace ZenteTia.ValidationRules
             // dots 이 갯수가 0.0.0.0 총 3개여야 한다.
             if (addr.Count(c => c == '.') != 3) return false;
 
+            // "::ffff:1.2.3.4"처럼 점이 3개인 IPv6 주소는 받지 않는다
             IPAddress address;
-            return IPAddress.TryParse(addr, out address);
+            return IPAddress.TryParse(addr, out address) && address.AddressFamily == AddressFamily.InterNetwork;
         }
 
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)

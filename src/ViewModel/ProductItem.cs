@@ -572,7 +572,12 @@ namespace ZenteTia.ViewModel
                                     // the starting value of 5. With 3 servers that is 33 each, so
                                     // the bar reaches 5 + 99 = 104. With more than 100 servers the
                                     // step is 0 and the bar never moves past 5.
-                                    ForeignLatencyCheckBtnProgress += (int)Math.Floor((1d / ForeignServerList.Count()) * 100);
+                                    // Workers may finish together, so they add one at a time.
+                                    lock (totalCountEvent)
+                                    {
+                                        ForeignLatencyCheckBtnProgress += (int)Math.Floor((1d / ForeignServerList.Count()) * 100);
+                                    }
+                                    process.Close();
                                     // Every worker must signal exactly once, whether the ping
                                     // succeeded, failed or was aborted. Otherwise the coordinating
                                     // thread blocks forever on Wait.

@@ -185,8 +185,8 @@ namespace ZenteTia.ViewModel
             }
             else if (SortMethod == "아이피 ▼")
             {
-                // Sorts by the address bytes read as a native uint. On little-endian hosts this
-                // key puts the last octet in the high bits.
+                // Sorts by the reversed address bytes read as a native uint. On little-endian
+                // hosts this key puts the first octet in the high bits, so it is address order.
                 StaticList = new ObservableCollection<IpList>(StaticList.OrderByDescending(v => BitConverter.ToUInt32(Util.NetworkUtil.IPAddressToBigEndianBytes(v.Ip), 0)));
             }
             else if (SortMethod == "아이피 ▲")

@@ -1,8 +1,11 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using Serilog;
 using Xunit;
 using ZenteTia.Util;
 using ZenteTia.Util.Ini;
@@ -65,11 +68,39 @@ namespace ZenteTia.Tests
             Assert.Equal("RT1", saved["Entry"]["RefreshToken"].ToString());
         }
 
+        // Takes what an async void method throws, and tells when it has finished
+        class Watch : SynchronizationContext
+        {
+            public Exception Error;
+            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try { d(state); } catch (Exception e) { Error = e; }
+            }
+            public override void OperationCompleted() => Done.Set();
+        }
+
+        static Exception Run(Action send)
+        {
+            var watch = new Watch();
+            var before = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(watch);
+            try { send(); } finally { SynchronizationContext.SetSynchronizationContext(before); }
+            Assert.True(watch.Done.Wait(30000));
+            return watch.Error;
+        }
+
         [Fact]
         public async Task Login_FailResult_And_HttpError()
         {
             Assert.Equal(LoginResult.FAIL, (await Login(200, "{\"result\":\"FAIL\"}")).result);
             Assert.Equal(LoginResult.ERROR, (await Login(500, "{\"result\":\"OK\"}")).result);
+
+            // A failure is then reported with an error log; before user info is loaded that must
+            // not throw
+            Global.log ??= new LoggerConfiguration().CreateLogger();
+            Global.mainViewModel = null;
+            Assert.Null(Run(() => new RestApiClient().sendErrorLog("0", "dial failed")));
         }
     }
 }
