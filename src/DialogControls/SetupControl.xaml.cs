@@ -180,28 +180,28 @@ namespace ZenteTia.DialogControls
             }
         }
 
-        private bool _TabReinstalling;
-        public bool TabReinstalling
+        private bool _TapReinstalling;
+        public bool TapReinstalling
         {
-            get { return _TabReinstalling; }
+            get { return _TapReinstalling; }
             set
             {
-                _TabReinstalling = value;
-                OnPropertyChanged("TabReinstalling");
+                _TapReinstalling = value;
+                OnPropertyChanged("TapReinstalling");
             }
         }
 
-        private ICommand _TabAdapterReinstall;
-        public ICommand TabAdapterReinstall
+        private ICommand _TapAdapterReinstall;
+        public ICommand TapAdapterReinstall
         {
             get
             {
                 // Created on first access. The can-execute check always returns true.
-                return _TabAdapterReinstall ?? (_TabAdapterReinstall = new RelayCommand<object>(TabAdapterReinstallProcess, x => true));
+                return _TapAdapterReinstall ?? (_TapAdapterReinstall = new RelayCommand<object>(TapAdapterReinstallProcess, x => true));
             }
         }
 
-        public async void TabAdapterReinstallProcess(object obj)
+        public async void TapAdapterReinstallProcess(object obj)
         {
             // Only a connected OpenVPN session blocks the reinstall. Other methods go ahead while
             // connected.
@@ -211,16 +211,16 @@ namespace ZenteTia.DialogControls
                 return;
             }            
 
-            TabReinstalling = true;
+            TapReinstalling = true;
             // Removal runs before install on a worker thread so the UI stays responsive, and
-            // TabReinstalling reports the busy state to bindings.
+            // TapReinstalling reports the busy state to bindings.
             await System.Threading.Tasks.Task.Run(() =>
             {
                 Global.TapRemove();
                 Global.TapDevInstall();
             });
 
-            TabReinstalling = false;
+            TapReinstalling = false;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -251,7 +251,7 @@ namespace ZenteTia.DialogControls
             {
                 _IpChangeHotKey = "C";
             }
-            _TabReinstalling = false;            
+            _TapReinstalling = false;            
             // DataContext is set before InitializeComponent so XAML bindings resolve against this
             // control as it loads.
             this.DataContext = this;
