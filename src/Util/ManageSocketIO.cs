@@ -266,7 +266,7 @@ namespace ZenteTia.Util
             return res;
         }
 
-        public async Task<Boolean> AnotherVPNDisconnet(String connid, String tunnel_ip, String server_ip)
+        public async Task<Boolean> AnotherVPNDisconnect(String connid, String tunnel_ip, String server_ip)
         {
             bool res = false;
             try

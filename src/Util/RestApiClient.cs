@@ -173,7 +173,7 @@ namespace ZenteTia.Util
         public async Task<bool> Logout()
         {
             var request = new RestRequest("/api/v1/logout", Method.DELETE);
-            var response = await ExcuteAsyncWithTokenProcess(request);
+            var response = await ExecuteAsyncWithTokenProcess(request);
 
             if (response != null)
             {
@@ -195,7 +195,7 @@ namespace ZenteTia.Util
         /// ACCESS_TOKEN_EXPIRED gets one refresh and one retry. A 401 with any other code ends in
         /// the forced logout, while non-401 failures return null without logging out.
         /// </summary>
-        async Task<string> ExcuteAsyncWithTokenProcess(RestRequest request)
+        async Task<string> ExecuteAsyncWithTokenProcess(RestRequest request)
         {
             var response = await _client.ExecuteAsync(request);
 
@@ -248,7 +248,7 @@ namespace ZenteTia.Util
         public async Task<JObject> getUserInfo()
         {
             var request = new RestRequest("/api/v1/get_myinfo", Method.GET);
-            var content = await ExcuteAsyncWithTokenProcess(request);
+            var content = await ExecuteAsyncWithTokenProcess(request);
             if (content != null) {
                 var json = JObject.Parse(content);
 
@@ -264,7 +264,7 @@ namespace ZenteTia.Util
         public async Task<(string password, string result)> getPassword()
         {
             var request = new RestRequest("/api/v1/get_password", Method.GET);
-            var content = await ExcuteAsyncWithTokenProcess(request);
+            var content = await ExecuteAsyncWithTokenProcess(request);
 
             if (content != null)
             {
@@ -311,7 +311,7 @@ namespace ZenteTia.Util
                 request.AddParameter("premium_multi", "premium_multi");
             }
 
-            var content = await ExcuteAsyncWithTokenProcess(request);
+            var content = await ExecuteAsyncWithTokenProcess(request);
 
             if (content != null)
             {
@@ -330,7 +330,7 @@ namespace ZenteTia.Util
             request.AddParameter("tunnel_ip", tunnel_ip);
 
             var result = false;
-            var content = await ExcuteAsyncWithTokenProcess(request);
+            var content = await ExecuteAsyncWithTokenProcess(request);
 
             if (content != null)
             {
@@ -400,7 +400,7 @@ namespace ZenteTia.Util
             // The id is part of the path here, not a query parameter.
             var request = new RestRequest("/api/v1/proxy_dynamic_chk/"+ userid, Method.GET);
 
-            var content = await ExcuteAsyncWithTokenProcess(request);
+            var content = await ExecuteAsyncWithTokenProcess(request);
 
             if (content != null)
             {
@@ -416,7 +416,7 @@ namespace ZenteTia.Util
             request.AddParameter("conn_id", conn_id);
             request.AddParameter("server_ip", server_ip);
 
-            var content = await ExcuteAsyncWithTokenProcess(request);
+            var content = await ExecuteAsyncWithTokenProcess(request);
 
             if (content != null)
             {
@@ -438,7 +438,7 @@ namespace ZenteTia.Util
             request.AddParameter("tunnel_ip", tunnel_ip);
             request.AddParameter("client_ip", client_ip);
 
-            await ExcuteAsyncWithTokenProcess(request);
+            await ExecuteAsyncWithTokenProcess(request);
         }
 
         /// <summary>
@@ -452,7 +452,7 @@ namespace ZenteTia.Util
             request.AddParameter("upload", upload);
             request.AddParameter("download", dnload);
 
-            await ExcuteAsyncWithTokenProcess(request);
+            await ExecuteAsyncWithTokenProcess(request);
         }
     }
 }

@@ -157,7 +157,7 @@ namespace ZenteTia.VPNTool
                     TrafficChecker_Start();
                     UseTimeChecker_Start();
                     await Global.manageSocket.SetVPNInfo(ProductType, Method, ConnId, TunnelIP, ServerIp);
-                    SvpnClinetInit();
+                    SvpnClientInit();
                     SvpnProcessStart();
                 }
                 else if (state == "EXITING") // 연결 해제.

@@ -452,7 +452,7 @@ namespace ZenteTia.VPNTool
                                         this.TrafficChecker_Start();
                                         this.UseTimeChecker_Start();
 
-                                        this.SvpnClinetInit();
+                                        this.SvpnClientInit();
                                         this.SvpnProcessStart();
                                     }
                                 }

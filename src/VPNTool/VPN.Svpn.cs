@@ -318,7 +318,7 @@ namespace ZenteTia.VPNTool
         }
 
         // 클라이언트 ------------------------------------------------------
-        public void SvpnClinetInit()
+        public void SvpnClientInit()
         {
             CheckedIpLoadFromFile();
 

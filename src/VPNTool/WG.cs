@@ -301,7 +301,7 @@ namespace ZenteTia.VPNTool
                             TrafficChecker_Start();
                             UseTimeChecker_Start();
                             await Global.manageSocket.SetVPNInfo(ProductType, Method, ConnId, TunnelIP, ServerIp);
-                            SvpnClinetInit();
+                            SvpnClientInit();
                             SvpnProcessStart();
                         }
                         else if (line.Contains("Shutting down")) // 연결 해제.

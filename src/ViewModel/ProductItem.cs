@@ -191,7 +191,7 @@ namespace ZenteTia.ViewModel
                                 // products go through the REST API.
                                 if (ProductType == "foreign")
                                 {
-                                    kill_result = await Global.manageSocket.AnotherVPNDisconnet(kill_username, kill_tunnel_ip, kill_server_ip);
+                                    kill_result = await Global.manageSocket.AnotherVPNDisconnect(kill_username, kill_tunnel_ip, kill_server_ip);
                                 }
                                 else {
                                     kill_result = await Global.restApi.KillLoggedin(kill_radacctid, kill_server_ip, kill_username, kill_tunnel_ip);

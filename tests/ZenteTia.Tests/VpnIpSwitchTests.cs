@@ -50,12 +50,12 @@ namespace ZenteTia.Tests
             row.SetChecked.Execute(null);
 
             vpn.checked_ip_list = null;
-            NoNative(vpn.SvpnClinetInit);
+            NoNative(vpn.SvpnClientInit);
             Assert.Equal(new[] { BitConverter.ToUInt32(IPAddress.Parse("10.0.0.7").GetAddressBytes(), 0) }, vpn.checked_ip_list);
 
             row.Selected = false;
             row.SetChecked.Execute(null);
-            NoNative(vpn.SvpnClinetInit);
+            NoNative(vpn.SvpnClientInit);
             Assert.Empty(vpn.checked_ip_list);
 
             // With no VPN object, checking or using a row does nothing
