@@ -294,7 +294,7 @@ namespace ZenteTia.ViewModel
                         // "전체", the shared login userid, the latest end date, and Connected false.
                         if (IsMulti)
                         {
-                            string _end_date_min = "";
+                            string _end_date_max = "";
                             string _ProductType = "static";
                             string _ProductName = Global.PRODUCT_INFO["STATIC"]["name"]?.ToString();
                             string _Userid = userInfo["userid"].ToString();
@@ -302,15 +302,14 @@ namespace ZenteTia.ViewModel
                             {
                                 string _end_date = ((JObject)item).TryGetValue("end_date", out var _val) ? _val.ToString() : "";
                                 // Ordinal string comparison only picks the latest date when every
-                                // end_date has the same fixed-width format. Despite the variable
-                                // name, this keeps the largest value, not the smallest.
-                                if (_end_date.Length > 0 && _end_date_min.CompareTo(_end_date) < 0)
-                                    _end_date_min = _end_date;
+                                // end_date has the same fixed-width format.
+                                if (_end_date.Length > 0 && _end_date_max.CompareTo(_end_date) < 0)
+                                    _end_date_max = _end_date;
                             }
                             // Substring(0, 10) keeps only the leading date part, so "2024-05-31
                             // 23:59:59" becomes "2024-05-31". If no item has an end_date,
-                            // _end_date_min stays "" and Substring throws.
-                            _end_date_min = _end_date_min.Substring(0, 10);
+                            // _end_date_max stays "" and Substring throws.
+                            _end_date_max = _end_date_max.Substring(0, 10);
 
                             ProductList.Add(new ProductItem()
                             {
@@ -318,7 +317,7 @@ namespace ZenteTia.ViewModel
                                 ProductType = _ProductType,
                                 Userid = _Userid,
                                 Ip = "전체",
-                                EndDate = _end_date_min,
+                                EndDate = _end_date_max,
                                 StaticServerList = _StaticServerList,
                                 SelectedServerIndex = _server_index,
                                 Connected = false
@@ -383,7 +382,7 @@ namespace ZenteTia.ViewModel
 
                         if (IsMulti)
                         {
-                            string _end_date_min = "";
+                            string _end_date_max = "";
                             string _ProductType = "premium";
                             string _ProductName = Global.PRODUCT_INFO["PREMIUM"]["name"]?.ToString();
                             string _Userid = userInfo["userid"].ToString();
@@ -392,10 +391,10 @@ namespace ZenteTia.ViewModel
                                 string _end_date = ((JObject)item).TryGetValue("end_date", out var _val) ? _val.ToString() : "";
                                 // This loop has no length check, but "".CompareTo(x) < 0 is false
                                 // only for an empty x, so empty dates are skipped here too.
-                                if (_end_date_min.CompareTo(_end_date) < 0)
-                                    _end_date_min = _end_date;
+                                if (_end_date_max.CompareTo(_end_date) < 0)
+                                    _end_date_max = _end_date;
                             }
-                            _end_date_min = _end_date_min.Substring(0, 10);
+                            _end_date_max = _end_date_max.Substring(0, 10);
 
                             ProductList.Add(new ProductItem()
                             {
@@ -403,7 +402,7 @@ namespace ZenteTia.ViewModel
                                 ProductType = _ProductType,
                                 Userid = userInfo["userid"].ToString(),
                                 Ip = "전체",
-                                EndDate = _end_date_min,
+                                EndDate = _end_date_max,
                                 PremiumServerList = _PremiumServerList,
                                 SelectedServerIndex = _server_index,
                                 Connected = false

@@ -131,8 +131,8 @@ namespace ZenteTia.ViewModel
                     // it was.
                     if (server_ip == null || server_ip == "자동")
                     {
-                        kill_radacctid = result_obj.TryGetValue("goodserver", out tmp) ? tmp.ToString() : "";
-                        if (kill_radacctid.Length > 0) { server_ip = kill_radacctid; }
+                        string good_server = result_obj.TryGetValue("goodserver", out tmp) ? tmp.ToString() : "";
+                        if (good_server.Length > 0) { server_ip = good_server; }
                     }
                 }
                 else if (result_obj["result"].ToString() == "NO_IP")
@@ -539,13 +539,13 @@ namespace ZenteTia.ViewModel
                                         // This takes the text after the first "=" following
                                         // "Average", for example " 23ms". It then cuts at "ms" to
                                         // get "23".
-                                        string tmp1 = stdout.Substring(stdout.IndexOf("Average = ")).Split(new string[] { "=" }, StringSplitOptions.None)[1].Trim();
-                                        string tmp2 = tmp1.Substring(0, tmp1.IndexOf("ms")).Trim();
-                                        if (tmp2 != null && tmp2.Length > 0)
+                                        string average_text = stdout.Substring(stdout.IndexOf("Average = ")).Split(new string[] { "=" }, StringSplitOptions.None)[1].Trim();
+                                        string average_ms = average_text.Substring(0, average_text.IndexOf("ms")).Trim();
+                                        if (average_ms != null && average_ms.Length > 0)
                                         {
                                             try
                                             {
-                                                int latency = int.Parse(tmp2);
+                                                int latency = int.Parse(average_ms);
                                                 ForeginServerInfo fsi = ForeignServerList.Where(z => z.Ip == ip).FirstOrDefault();
                                                 if (fsi != null)
                                                 {

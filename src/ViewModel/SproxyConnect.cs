@@ -348,10 +348,10 @@ namespace ZenteTia.ViewModel
 
             // ToString on a present token never returns null, so the else branch is not reached
             // for a stored value. A missing key throws before this point.
-            var xx = Global.CONFIG["Option"]["ProxySortMethod"].ToString();
-            if (xx is not null)
+            var sort_method = Global.CONFIG["Option"]["ProxySortMethod"].ToString();
+            if (sort_method is not null)
             {
-                _SortMethod = xx;
+                _SortMethod = sort_method;
             }
             else
             {
