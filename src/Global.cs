@@ -364,15 +364,13 @@ namespace ZenteTia
         public static string SHA256Hash(string data)
         {
             SHA256Managed crypt = new SHA256Managed();
-            string hash = String.Empty;
             byte[] hashBytes = crypt.ComputeHash(Encoding.UTF8.GetBytes(data));
             StringBuilder r = new StringBuilder();
             foreach (byte b in hashBytes)
             {
                 r.AppendFormat("{0:x2}", b);
             }
-            hash = r.ToString();
-            return hash;
+            return r.ToString();
         }
 
         public static string HumanReadableTraffic(long traffic)

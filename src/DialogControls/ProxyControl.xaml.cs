@@ -28,7 +28,6 @@ namespace ZenteTia.DialogControls
             // only the tab control's own event is handled.
             if (e.Source is TabControl)
             {
-                TabItem item = (TabItem)((TabControl)sender).SelectedItem;                
                 int index = ((TabControl)sender).SelectedIndex;
                 // Index 0 is the static tab and 1 is the dynamic tab. Any other index leaves the
                 // panel as it is.

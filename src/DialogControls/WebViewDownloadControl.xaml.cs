@@ -1,6 +1,5 @@
 using MaterialDesignThemes.Wpf;
 using System;
-using System.ComponentModel;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -25,27 +24,27 @@ namespace ZenteTia.DialogControls
                 {
                     // WebClient raises progress off the UI thread, so Dispatcher.Invoke moves the
                     // update onto it. ProgressPercentage runs from 0 to 100.
-                    client.DownloadProgressChanged += new DownloadProgressChangedEventHandler((sender, e) =>
+                    client.DownloadProgressChanged += (sender, e) =>
                     {
                         // 다운로드 중 ( 퍼센트 처리 )
-                        Dispatcher.Invoke((Action)(() =>
+                        Dispatcher.Invoke(() =>
                         {
                             DownProgress.Value = e.ProgressPercentage;
-                        }));
-                    });
+                        });
+                    };
 
-                    client.DownloadFileCompleted += new AsyncCompletedEventHandler((sender, e) =>
+                    client.DownloadFileCompleted += (sender, e) =>
                     {
                         // 다운로드 끊김
                         if (e.Error != null)
                         {
                             // On error the cancel button becomes visible, leaving the user a way
                             // to close the dialog.
-                            Dispatcher.Invoke((Action)(() =>
+                            Dispatcher.Invoke(() =>
                             {
                                 DownMessage.Text = "Error : " + e.Error.Message;
                                 CancelBtn.Visibility = Visibility.Visible;
-                            }));
+                            });
 
                             return;
                         }
@@ -64,7 +63,7 @@ namespace ZenteTia.DialogControls
                                 DialogHost.CloseDialogCommand.Execute(true, null);
                             }));
                         }
-                    });
+                    };
 
                     // Only errors thrown while starting the download land in these handlers.
                     // Errors during the transfer arrive through DownloadFileCompleted.
@@ -76,22 +75,22 @@ namespace ZenteTia.DialogControls
                     // 404 등 웹서버 에러
                     catch (WebException we)
                     {
-                        Dispatcher.Invoke((Action)(() =>
+                        Dispatcher.Invoke(() =>
                         {
                             DownMessage.Text = "Error : " + we.Message;
                             CancelBtn.Visibility = Visibility.Visible;
                             Global.log.Information(we.ToString());
-                        }));
+                        });
                     }
                     // 네트워크 에러
                     catch (Exception ex)
                     {
-                        Dispatcher.Invoke((Action)(() =>
+                        Dispatcher.Invoke(() =>
                         {
                             DownMessage.Text = "Error : " + ex.Message;
                             CancelBtn.Visibility = Visibility.Visible;
                             Global.log.Information(ex.ToString());
-                        }));
+                        });
                     }
                 }
             })) { IsBackground = true }.Start();

@@ -15,8 +15,7 @@ namespace ZenteTia.Util
 
             try
             {
-                var port = ((IPEndPoint)l.LocalEndpoint).Port;
-                return port;
+                return ((IPEndPoint)l.LocalEndpoint).Port;
             }
             finally
             {

@@ -102,9 +102,7 @@ namespace ZenteTia.Util
             var response = await _client.ExecuteAsync(request);
             if (response.IsSuccessful && response.Content != null)
             {
-                var json = JObject.Parse(response.Content);
-  
-                return json;
+                return JObject.Parse(response.Content);
             }
 
             return null;
@@ -116,9 +114,7 @@ namespace ZenteTia.Util
             var response = await _client.ExecuteAsync(request);
             if (response.IsSuccessful && response.Content != null)
             {
-                var json = JObject.Parse(response.Content);
-
-                return json;
+                return JObject.Parse(response.Content);
             }
 
             return null;

@@ -297,7 +297,7 @@ namespace ZenteTia.VPNTool
                                 this.rasDialer = null;
                             }
 
-                            // ⭐ 기존 파일 삭제
+                            // 기존 파일 삭제
                             if (System.IO.File.Exists(phoneBookPath))
                             {
                                 // The phonebook is rebuilt from scratch each dial so an entry from
@@ -418,7 +418,7 @@ namespace ZenteTia.VPNTool
                                     }
                                     else
                                     {
-                                        log_message = string.Format("Error");
+                                        log_message = "Error";
                                     }
 
                                     Global.log.Information(log_message);

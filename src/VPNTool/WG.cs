@@ -199,7 +199,7 @@ namespace ZenteTia.VPNTool
             {
                 string DNS1 = Global.CONFIG["Option"]["DNS1"].ToString();
 
-                string DNS2 = Global.CONFIG["Option"]["DNS2"].ToString(); ;
+                string DNS2 = Global.CONFIG["Option"]["DNS2"].ToString();
 
                 var tmpDNSs = new List<string>();
 
@@ -421,7 +421,7 @@ namespace ZenteTia.VPNTool
             {
                 NetworkInterface adapter = adapters.Where(x => x.Name.Contains("wg0") && x.Description.Contains("WireGuard Tunnel")).First();
                 // Only the first adapter that matches both name and description is checked.
-                return adapter.OperationalStatus == OperationalStatus.Up ? true : false;
+                return adapter.OperationalStatus == OperationalStatus.Up;
             }
             
             return false;

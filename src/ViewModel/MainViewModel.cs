@@ -1,4 +1,3 @@
-using ZenteTia.Util.Ini;
 using Newtonsoft.Json.Linq;
 using Serilog;
 using System;
@@ -119,8 +118,7 @@ namespace ZenteTia.ViewModel
         public void HideAlertTrayChangedProcess(object obj)
         {
             // A non-bool or null parameter is treated as false.
-            bool _IsHideAlertTray = (obj as bool?).GetValueOrDefault();
-            Global.CONFIG["Option"]["HideAlertTray"] = _IsHideAlertTray;
+            Global.CONFIG["Option"]["HideAlertTray"] = (obj as bool?).GetValueOrDefault();
             Global.SaveConfig();
         }
 
@@ -203,9 +201,7 @@ namespace ZenteTia.ViewModel
         /// </summary>
         public void SetMultiProcess(object obj)
         {
-            var _IsMulti = (bool)obj;
-
-            IsMulti = _IsMulti;
+            IsMulti = (bool)obj;
             Global.CONFIG["Option"]["IsMulti"] = IsMulti;
             Global.SaveConfig();
             ProductList.Clear();
@@ -818,7 +814,7 @@ namespace ZenteTia.ViewModel
             string _ViewProduct = (obj as string) ?? "";
             if (_ViewProduct != null && _ViewProduct.Length > 0)
             {
-                Global.CONFIG["Option"]["ViewProduct"] = (IniValue)_ViewProduct;
+                Global.CONFIG["Option"]["ViewProduct"] = _ViewProduct;
                 Global.SaveConfig();
                 LoadingProductListCompleted = false;
                 ProductList.Clear();
@@ -848,7 +844,7 @@ namespace ZenteTia.ViewModel
             if (_vpn_method != null && _vpn_method.Length > 0)
             {
                 Global.log.Information("VPN Method : {0}", _vpn_method);
-                Global.CONFIG["Option"]["VPN"] = (IniValue)_vpn_method;
+                Global.CONFIG["Option"]["VPN"] = _vpn_method;
                 Global.SaveConfig();
             }
         }

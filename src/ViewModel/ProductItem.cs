@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Input;
 using ZenteTia.DialogControls;
 using ZenteTia.Util;
-using ZenteTia.Util.Ini;
 using ZenteTia.VPNTool;
 using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json.Linq;
@@ -257,7 +256,7 @@ namespace ZenteTia.ViewModel
                         {
                             vpn_method = supported_method;
                             Global.mainViewModel.VpnMethod = vpn_method;
-                            Global.CONFIG["Option"]["VPN"] = (IniValue)vpn_method;
+                            Global.CONFIG["Option"]["VPN"] = vpn_method;
                             Global.SaveConfig();
                             break;
                         }
@@ -351,12 +350,12 @@ namespace ZenteTia.ViewModel
 
                 // The last connection details are persisted before connecting, so the same product
                 // and server can be reconnected later.
-                Global.CONFIG["Entry"]["LastConnectUserID"] = (IniValue)conn_user_id;
-                Global.CONFIG["Entry"]["LastServer"] = (IniValue)server_ip;
-                Global.CONFIG["Entry"]["LastProductName"] = (IniValue)ProductName;
-                Global.CONFIG["Entry"]["LastProductType"] = (IniValue)ProductType;
-                Global.CONFIG["Entry"]["LastDynamicProductKey"] = (IniValue)DynamicProductKey;
-                Global.CONFIG["Entry"]["LastSpeed"] = (IniValue)Speed;
+                Global.CONFIG["Entry"]["LastConnectUserID"] = conn_user_id;
+                Global.CONFIG["Entry"]["LastServer"] = server_ip;
+                Global.CONFIG["Entry"]["LastProductName"] = ProductName;
+                Global.CONFIG["Entry"]["LastProductType"] = ProductType;
+                Global.CONFIG["Entry"]["LastDynamicProductKey"] = DynamicProductKey;
+                Global.CONFIG["Entry"]["LastSpeed"] = Speed;
                 Global.SaveConfig();
 
                 // Multi mode is passed to init as the integer 1 or 0.

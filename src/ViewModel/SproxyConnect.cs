@@ -94,8 +94,7 @@ namespace ZenteTia.ViewModel
             }
             else if (HighlightedTabIndex == 1 && DynamicList.Count > 0)
             {
-                var now = DateTimeOffset.Now;
-                var unixTimestamp = now.ToUnixTimeSeconds();
+                var unixTimestamp = DateTimeOffset.Now.ToUnixTimeSeconds();
                 // Records the time of the download in Unix seconds, before the dialog opens, so it
                 // is saved even if the user cancels.
                 Global.CONFIG["Entry"]["ProxyDynamicLastDownload"] = $"{unixTimestamp}";
@@ -383,8 +382,7 @@ namespace ZenteTia.ViewModel
             var byteArray = new byte[dataSize];
             Marshal.Copy(data, byteArray, 0, dataSize);
 
-            var buffer_ = System.Text.Encoding.UTF8.GetString(byteArray);
-            var res = JObject.Parse(buffer_);
+            var res = JObject.Parse(System.Text.Encoding.UTF8.GetString(byteArray));
 
             JToken val;
             // A missing "cmd" key maps to 0, and a value that matches no case falls through the
@@ -402,8 +400,8 @@ namespace ZenteTia.ViewModel
                         {
                             // The server reports 0 as "available". Any nonzero state, such as 1
                             // for in use elsewhere, leaves the matching flag false.
-                            this.StaticState = static_state == 0 ? true : false;
-                            this.DynamicState = dynamic_state == 0 ? true : false;
+                            this.StaticState = static_state == 0;
+                            this.DynamicState = dynamic_state == 0;
                             this.DynamicEndDate = res.TryGetValue("dynamic_expire_time", out val) ? val.ToObject<UInt64>() : 0;
 
                             IsProxyConnected = true;
@@ -425,14 +423,10 @@ namespace ZenteTia.ViewModel
                                     if (static_state == 1 && dynamic_state == 1)
                                     {
                                         var response = await DialogHost.Show(new ConfirmMessage("프록시 유동IP가 다른 PC에서 로그인되어 있습니다.\n다른 PC를 로그아웃 하시겠습니까?", "알림"), "MainWindow");
-                                        if (response is bool)
+                                        if (response is bool result && result)
                                         {
-                                            var result = (bool)response;
-                                            if (result == true)
-                                            {
-                                                SproxyConnect.SendKillAnotherDynamic(this.client);
-                                                disconn_msg = "다시 접속해 주십시오.";
-                                            }
+                                            SproxyConnect.SendKillAnotherDynamic(this.client);
+                                            disconn_msg = "다시 접속해 주십시오.";
                                         }
                                     }
                                     else
