@@ -319,7 +319,7 @@ namespace ZenteTia.VPNTool
         private Action HotKeyRegister(char key)
         {
             Action release = null;
-            MainWindow._Dispatcher.Invoke(new Action(() =>
+            MainWindow._Dispatcher.Invoke(() =>
             {
                 IntPtr handle = new WindowInteropHelper(MainWindow._MainWindow).Handle;
                 HwndSource source = HwndSource.FromHwnd(handle);
@@ -335,12 +335,12 @@ namespace ZenteTia.VPNTool
                 source.AddHook(hook);
                 RegisterHotKey(handle, HOTKEY_ID, MOD_CONTROL | MOD_ALT, key);
 
-                release = () => MainWindow._Dispatcher.Invoke(new Action(() =>
+                release = () => MainWindow._Dispatcher.Invoke(() =>
                 {
                     UnregisterHotKey(handle, HOTKEY_ID);
                     source.RemoveHook(hook);
-                }));
-            }));
+                });
+            });
             return release;
         }
     }

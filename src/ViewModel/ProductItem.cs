@@ -301,7 +301,7 @@ namespace ZenteTia.ViewModel
 
                 if (ProductType == "dynamic" || ProductType == "dynamic_premium")
                 {
-                    MainWindow._MainWindow.Dispatcher.Invoke(new Action(() => {
+                    MainWindow._MainWindow.Dispatcher.Invoke(() => {
                         if (MainWindow.multiVpnControl != null)
                         {
                             MainWindow.multiVpnControl = null;
@@ -309,11 +309,11 @@ namespace ZenteTia.ViewModel
                         MainWindow.multiVpnControl = new MultiVPNControl();
                         MainWindow._MainWindow.Content_View.Content = MainWindow.multiVpnControl.Content;
                         MainWindow._MainWindow.Content_View.Visibility = Visibility.Visible;
-                    }));
+                    });
                 }
                 else if (ProductType == "foreign")
                 {
-                    MainWindow._MainWindow.Dispatcher.Invoke(new Action(() => {
+                    MainWindow._MainWindow.Dispatcher.Invoke(() => {
                         if (MainWindow.foreignVpnControl != null)
                         {
                             MainWindow.foreignVpnControl = null;
@@ -321,11 +321,11 @@ namespace ZenteTia.ViewModel
                         MainWindow.foreignVpnControl = new ForeignVPNControl();
                         MainWindow._MainWindow.Content_View.Content = MainWindow.foreignVpnControl.Content;
                         MainWindow._MainWindow.Content_View.Visibility = Visibility.Visible;
-                    }));
+                    });
                 }
                 else if (is_multi)
                 {
-                    MainWindow._MainWindow.Dispatcher.Invoke(new Action(() => {
+                    MainWindow._MainWindow.Dispatcher.Invoke(() => {
                         if (MainWindow.multiVpnControl != null)
                         {
                             MainWindow.multiVpnControl = null;
@@ -333,11 +333,11 @@ namespace ZenteTia.ViewModel
                         MainWindow.multiVpnControl = new MultiVPNControl();
                         MainWindow._MainWindow.Content_View.Content = MainWindow.multiVpnControl.Content;
                         MainWindow._MainWindow.Content_View.Visibility = Visibility.Visible;
-                    }));
+                    });
                 }
                 else
                 {
-                    MainWindow._MainWindow.Dispatcher.Invoke(new Action(() => {
+                    MainWindow._MainWindow.Dispatcher.Invoke(() => {
                         if (MainWindow.singleVpnControl != null)
                         {
                             MainWindow.singleVpnControl = null;
@@ -345,7 +345,7 @@ namespace ZenteTia.ViewModel
                         MainWindow.singleVpnControl = new SingleVPNControl();
                         MainWindow._MainWindow.Content_View.Content = MainWindow.singleVpnControl.Content;
                         MainWindow._MainWindow.Content_View.Visibility = Visibility.Visible;
-                    }));
+                    });
                 }
 
                 // The last connection details are persisted before connecting, so the same product
@@ -422,7 +422,7 @@ namespace ZenteTia.ViewModel
                     
                     if (last_update > last_download)
                     {
-                        MainWindow._MainWindow.Dispatcher.Invoke(new Action(() => {
+                        MainWindow._MainWindow.Dispatcher.Invoke(() => {
                             // The snackbar notice is best-effort. A failure to show it is
                             // swallowed so it cannot affect the proxy that has already started.
                             try
@@ -433,7 +433,7 @@ namespace ZenteTia.ViewModel
                                 }
                             }
                             catch (Exception) { }
-                        }));
+                        });
                     }
                 }
             }
