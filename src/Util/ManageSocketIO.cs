@@ -47,7 +47,7 @@ namespace ZenteTia.Util
                     return hostEntry.AddressList[0].ToString();
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
 
             return null;
         }
@@ -164,7 +164,7 @@ namespace ZenteTia.Util
             {
                 await socket.Emit("login", query);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -178,7 +178,7 @@ namespace ZenteTia.Util
                 {
                     await socket.ConnectAsync(new Uri(SOCKETIO_URL));
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
             }
@@ -192,7 +192,7 @@ namespace ZenteTia.Util
                 {
                     await socket.DisconnectAsync();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
             }
@@ -212,7 +212,7 @@ namespace ZenteTia.Util
                 {
                     await socket.DisconnectAsync();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
                 finally
@@ -245,7 +245,7 @@ namespace ZenteTia.Util
                 await socket.Emit("set_vpn_connected", query);
                 res = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -260,7 +260,7 @@ namespace ZenteTia.Util
                 await socket.Emit("set_vpn_disconnected", null);
                 res = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return res;
@@ -280,7 +280,7 @@ namespace ZenteTia.Util
                 await socket.Emit("vpn_disconnect", query);
                 res = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return res;
