@@ -498,11 +498,11 @@ namespace ZenteTia.ViewModel
                         // The countdown is sized to the list count taken before any worker starts.
                         // Each server in the list gets one worker, and each worker signals once.
                         CountdownEvent totalCountEvent = new CountdownEvent(ForeignServerList.Count());
-                        foreach (ForeginServerInfo p2 in ForeignServerList)
+                        foreach (ForeginServerInfo server in ForeignServerList)
                         {
                             // The IP is copied into a local for each iteration, so each worker's
                             // lambda keeps its own server's address.
-                            string ip = p2.Ip;
+                            string ip = server.Ip;
                             Thread pt = new Thread(new ThreadStart(() =>
                             {
                                 System.Diagnostics.ProcessStartInfo pstart = new System.Diagnostics.ProcessStartInfo();
